@@ -1,0 +1,30 @@
+namespace Prirerix.Systems.Convert
+{
+	class BooleanConverter : ITypeConverter
+	{
+		#region ITypeConverter Members
+
+		public object ConvertToObject(object obj)
+		{
+			if (obj is string)
+			{
+				bool b = bool.Parse((string)obj);
+				return b;
+			}
+
+			return 0;
+		}
+
+		public string ConvertToString(object obj)
+		{
+			return "test";
+		}
+
+		public System.Type Type()
+		{
+			return typeof(bool);
+		}
+
+		#endregion
+	}
+}

@@ -1,0 +1,30 @@
+namespace Prirerix.Systems.Convert
+{
+	class IntConverter : ITypeConverter
+	{
+		#region ITypeConverter Members
+
+		public object ConvertToObject(object obj)
+		{
+			if (obj is string)
+			{
+				int i = int.Parse((string)obj);
+				return i;
+			}
+
+			return 0;
+		}
+
+		public string ConvertToString(object obj)
+		{
+			return "test";
+		}
+
+		public System.Type Type()
+		{
+			return typeof(int);
+		}
+
+		#endregion
+	}
+}
