@@ -10,6 +10,7 @@ namespace Prirerix {
     using Prirerix.Loader;
     using Prirerix.Loader.Handler;
     using Prirerix.Loader.Resource;
+    using Prirerix.Parts;
     using Prirerix.PostProcess;
     using Prirerix.Player;
     using Prirerix.Render;
@@ -208,6 +209,7 @@ namespace Prirerix {
 
             Console.WriteLine("Part 1");
             Slime slime = new Slime(this.mainScene, 41d);
+            this.midiPlayer.NoteStart += (track, note, fullTime) => slime.NoteSet(track);
             this.timelineSystem.mainTimeline.Add(0d, slime);
             yield return null;
 

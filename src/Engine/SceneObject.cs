@@ -34,9 +34,10 @@ namespace Prirerix.Engine
 
 		#region component members
 
-		public void addComponent<T>(T component) where T : IComponent
+		public T addComponent<T>(T component) where T : IComponent
 		{
 			components.Add(typeof(T), component);
+			return component;
 		}
 
 		/// <summary>

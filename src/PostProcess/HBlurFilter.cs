@@ -8,7 +8,7 @@ using System;
 using System.Runtime.InteropServices;
 
 namespace Prirerix.PostProcess {
-    class HBlurFilter : IFilter<ShaderResourceView, ShaderResourceView> {
+    class GaussianBlurFilter : IFilter<ShaderResourceView, ShaderResourceView> {
         private Device device;
         private DeviceContext context;
 
@@ -39,7 +39,7 @@ namespace Prirerix.PostProcess {
         private cbBlur blurStruct;
         private ConstantBufferMarshal<cbBlur> blurStructConstantBuffer;
 
-        public HBlurFilter(Device device, AssetLoader assetLoader) {
+        public GaussianBlurFilter(Device device, AssetLoader assetLoader) {
             this.device = device;
             this.context = device.ImmediateContext;
 

@@ -5,7 +5,7 @@ using Prirerix.Effects;
 using Prirerix.Engine;
 using Prirerix.Loader;
 using Prirerix.Loader.Resource;
-using Prirerix.Loader.Resource.Midi;
+using static Prirerix.Loader.Resource.Midi;
 using Prirerix.Player;
 using Prirerix.PostProcess;
 using Prirerix.Render;

@@ -10,7 +10,7 @@ namespace Prirerix.Parts {
 
     using SharpDX.Direct3D11;
 
-    internal class Music : Timeline {
+    internal class Slime : Timeline {
 
         /// <summary>
         /// Sound System 01
@@ -70,11 +70,11 @@ namespace Prirerix.Parts {
 		}
 
 		/// <summary>
-		/// Initializes a new instance of the <see cref="Music"/> class.
+		/// Initializes a new instance of the <see cref="Slime"/> class.
 		/// </summary>
 		/// <param name="scene">The scene.</param>
 		/// <param name="length">The length of this effect.</param>
-		public Music(Scene scene, double length)
+		public Slime(Scene scene, double length)
 			: base(length) {
 			ConsoleSystem.SetBindings(this);
 

@@ -5,7 +5,6 @@ using SharpDX.Direct3D11;
 
 using Prirerix.Loader;
 using Prirerix.Loader.Resource;
-using Prirerix.Renderer;
 using Prirerix.Engine;
 using Prirerix.Player;
 using Prirerix.Systems;
@@ -14,7 +13,7 @@ using Prirerix.Utils;
 
 namespace Prirerix.Parts
 {
-    class Intro : Timeline
+    class BoxFly : Timeline
     {
         [ConsoleVariable("e_assetLoader")]
         public AssetLoader assetLoader { get; set; }
@@ -32,7 +31,7 @@ namespace Prirerix.Parts
 
         Scene scene;
 
-        public Intro(Scene scene, double length) : base(length)
+        public BoxFly(Scene scene, double length) : base(length)
         {
             ConsoleSystem.SetBindings(this);
 

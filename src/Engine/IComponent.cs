@@ -1,0 +1,9 @@
+namespace Prirerix.Engine
+{
+	/// <summary>
+	/// A component of a scene object
+	/// </summary>
+	public interface IComponent
+	{
+	}
+}
