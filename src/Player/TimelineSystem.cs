@@ -28,13 +28,13 @@ namespace Prirerix.Player
 						instance.timeline.Start(realTime);
 					}
 					instance.timeline.Update((float)(local / instance.length), realTime);
-					update(instance.timeline, local, realTime);
 				}
 				else if (instance.started)
 				{
 					instance.started = false;
 					instance.timeline.End(realTime);
 				}
+				update(instance.timeline, local, realTime);
 			}
 		}
 	}

@@ -1,0 +1,40 @@
+using libZPlay;
+using Prirerix.Player;
+using Prirerix.Systems;
+using Xunit;
+
+namespace Prirerix.Tests
+{
+    public class MusicTests
+    {
+        [Fact]
+        public void PlaysTheSongAtTheConfiguredVolumeAndFollowsLaterSettings()
+        {
+            var demo = Shared.Demo;
+            var player = SoundPlayer.soundPlayer;
+            var status = new TStreamStatus();
+            int left = 0, right = 0;
+
+            player.GetStatus(ref status);
+            Assert.True(status.fPlay);
+            player.GetPlayerVolume(ref left, ref right);
+            Assert.Equal(new[] { 100, 100 }, new[] { left, right });
+
+            try
+            {
+                ConsoleSystem.Execute("s_volume 40");
+                player.GetMasterVolume(ref left, ref right);
+                Assert.Equal(new[] { 40, 40 }, new[] { left, right });
+
+                ConsoleSystem.Execute("s_sounds 0");
+                player.GetStatus(ref status);
+                Assert.False(status.fPlay);
+            }
+            finally
+            {
+                ConsoleSystem.Execute("s_volume 100");
+                ConsoleSystem.Execute("s_sounds 1");
+            }
+        }
+    }
+}
