@@ -36,9 +36,7 @@ namespace libZPlay
 
     public struct TStreamTime
     {
-        public uint sec;
         public uint ms;
-        public uint samples;
     }
 
     public struct TStreamStatus
@@ -50,7 +48,6 @@ namespace libZPlay
     {
         private string fileName;
         private bool playing;
-        private uint position;
         private int playerLeft = 100;
         private int playerRight = 100;
         private int masterLeft = 100;
@@ -65,7 +62,6 @@ namespace libZPlay
             }
             this.fileName = fileName;
             playing = false;
-            position = 0;
             return true;
         }
 
@@ -85,24 +81,10 @@ namespace libZPlay
             return true;
         }
 
-        /// <summary>Keeps the position, given in milliseconds or seconds from the beginning; false when no file is open.</summary>
+        /// <summary>Accepted from the beginning while a file is open; nothing plays, so there is no position to keep.</summary>
         public bool Seek(TTimeFormat timeFormat, ref TStreamTime time, TSeekMethod method)
         {
-            if (fileName == null || method != TSeekMethod.smFromBeginning)
-            {
-                return false;
-            }
-            switch (timeFormat)
-            {
-                case TTimeFormat.tfMillisecond:
-                    position = time.ms;
-                    return true;
-                case TTimeFormat.tfSecond:
-                    position = time.sec * 1000;
-                    return true;
-                default:
-                    return false;
-            }
+            return fileName != null && method == TSeekMethod.smFromBeginning;
         }
 
         public bool SetPlayerVolume(int leftVolume, int rightVolume)
@@ -134,14 +116,6 @@ namespace libZPlay
         {
             leftVolume = masterLeft;
             rightVolume = masterRight;
-        }
-
-        /// <summary>The kept position (it does not advance: nothing plays).</summary>
-        public void GetPosition(ref TStreamTime time)
-        {
-            time.ms = position;
-            time.sec = position / 1000;
-            time.samples = 0;
         }
     }
 }

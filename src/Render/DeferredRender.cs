@@ -88,8 +88,6 @@ namespace Prirerix.Render
 
         public void Render(Scene scene)
         {
-            Matrix view = scene.currentCamera.world;
-            Matrix projection = scene.currentCamera.getComponent<Camera>().projection;
             var renderables = scene.getAll<Renderable>();
 
             context.VertexShader.SetConstantBuffer(0, objectConstantBuffer.Buffer);
@@ -107,16 +105,18 @@ namespace Prirerix.Render
                 context.ClearDepthStencilView(light.depthCubemapView, DepthStencilClearFlags.Depth, 1.0f, 0);
                 context.OutputMerger.SetTargets(light.depthCubemapView);
 
-                var lightView = Matrix.Translation(-lightObject.world.TranslationVector);
-                var lightProjection = Matrix.PerspectiveFovLH((float)Math.PI / 2, 1, 1, light.lightRadius);
+                objectStruct.view = Matrix.Transpose(Matrix.Translation(-lightObject.world.TranslationVector));
+                objectStruct.proj = Matrix.Transpose(Matrix.PerspectiveFovLH((float)Math.PI / 2, 1, 1, light.lightRadius));
                 foreach (var sceneObject in renderables)
                 {
                     var renderable = sceneObject.getComponent<Renderable>();
-                    draw(renderable.mesh, sceneObject.world, renderable.material, lightView, lightProjection);
+                    draw(renderable.mesh, sceneObject.world, renderable.material);
                 }
             }
 
-            /* the G-buffer */
+            /* the G-buffer, seen from the current camera */
+            objectStruct.view = Matrix.Transpose(scene.currentCamera.world);
+            objectStruct.proj = Matrix.Transpose(scene.currentCamera.getComponent<Camera>().projection);
             context.ClearDepthStencilView(gBuffer.depthstencilView, DepthStencilClearFlags.Depth, 1.0f, 0);
             foreach (var target in new[] { gBuffer.diffuseView, gBuffer.normalView, gBuffer.materialView, gBuffer.subsurfaceView })
             {
@@ -131,7 +131,7 @@ namespace Prirerix.Render
             {
                 var renderable = sceneObject.getComponent<Renderable>();
                 context.PixelShader.SetShaderResources(0, renderable.material.height, renderable.material.texture);
-                draw(renderable.mesh, sceneObject.world, renderable.material, view, projection);
+                draw(renderable.mesh, sceneObject.world, renderable.material);
             }
 
             /* the particles, each emitter into its effect's targets */
@@ -149,7 +149,7 @@ namespace Prirerix.Render
                 context.ClearRenderTargetView(effect.normalView, new Color4(0));
                 context.OutputMerger.SetTargets(effect.depthstencilView, effect.diffuseView, effect.normalView);
                 context.PixelShader.SetShaderResources(0, emitter.material.height, emitter.material.texture);
-                draw(emitter.mesh, emitter.worldSpace ? Matrix.Identity : sceneObject.world, emitter.material, view, projection);
+                draw(emitter.mesh, emitter.worldSpace ? Matrix.Identity : sceneObject.world, emitter.material);
 
                 context.OutputMerger.SetTargets((RenderTargetView)null);
                 effect.ApplyFilter(scene);
@@ -161,11 +161,12 @@ namespace Prirerix.Render
             gBuffer.ApplyFilter(scene);
         }
 
-        private void draw(IMesh mesh, Matrix world, Material material, Matrix view, Matrix projection)
+        /// <summary>
+        /// Draws a mesh with the view and projection already in objectStruct
+        /// </summary>
+        private void draw(IMesh mesh, Matrix world, Material material)
         {
             objectStruct.world = Matrix.Transpose(world);
-            objectStruct.view = Matrix.Transpose(view);
-            objectStruct.proj = Matrix.Transpose(projection);
             objectStruct.lightAmbient = material.lightAmbient;
             objectStruct.lightDistortion = material.lightDistortion;
             objectStruct.lightPower = material.lightPower;

@@ -33,13 +33,15 @@ namespace Prirerix.Utils
 		/// </summary>
 		internal static StaticMesh Mesh(Device device, string name, StaticMesh.Vertex[] vertices, int[] indices)
 		{
-			var vertexStream = DataStream.Create(vertices, true, false);
-			var indexStream = DataStream.Create(indices, true, false);
-
-			Buffer vertexBuffer = new Buffer(device, vertexStream, (int)vertexStream.Length,
-				ResourceUsage.Default, BindFlags.VertexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
-			Buffer indexBuffer = new Buffer(device, indexStream, (int)indexStream.Length,
-				ResourceUsage.Default, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+			Buffer vertexBuffer, indexBuffer;
+			using (var vertexStream = DataStream.Create(vertices, true, false))
+			using (var indexStream = DataStream.Create(indices, true, false))
+			{
+				vertexBuffer = new Buffer(device, vertexStream, (int)vertexStream.Length,
+					ResourceUsage.Default, BindFlags.VertexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+				indexBuffer = new Buffer(device, indexStream, (int)indexStream.Length,
+					ResourceUsage.Default, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+			}
 
 			return new StaticMesh(name, vertices.Length, vertexBuffer, indices.Length, indexBuffer, vertices.Select(v => v.position).ToArray());
 		}
