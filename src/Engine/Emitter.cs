@@ -27,9 +27,9 @@ namespace Prirerix.Engine
 		public bool worldSpace;
 		public Material material;
 		public bool continous;
-		public Vector3 velMin;
-		public Vector3 velMax;
-		public bool emit;
+		public Vector3 velMin = new Vector3(-1, -1, -1);
+		public Vector3 velMax = new Vector3(1, 1, 1);
+		public bool emit = true;
 		public IMesh emitSurface;
 		public Particle[] particles;
 		public double lastEmit;

@@ -7,6 +7,7 @@ using Prirerix.Loader;
 using Prirerix.Loader.Resource;
 using Prirerix.Engine;
 using Prirerix.Player;
+using Prirerix.PostProcess;
 using Prirerix.Systems;
 using Prirerix.Utils;
 
@@ -28,6 +29,7 @@ namespace Prirerix.Parts
 
         private SceneObject[] scenePillars;
         private SceneObject plane;
+        private DOFFilter dofFilter;
 
         Scene scene;
 
@@ -109,6 +111,7 @@ namespace Prirerix.Parts
             camera.local = Matrix.LookAtLH(new Vector3(0.0f, 100.0f, 0.0f),
                                            new Vector3(0.0f,   0.0f, 1000.0f),
                                            Vector3.UnitY);
+            dofFilter = new DOFFilter(device, assetLoader);
 
 
         }
@@ -120,8 +123,10 @@ namespace Prirerix.Parts
                 SceneObject pillar = scenePillars[i];
                 scene.add(pillar);
             }
+            scene.add(plane);
             scene.add(light);
             scene.add(camera);
+            PostProcessSystem.AddFilter(10, dofFilter);
 
             scene.currentCamera = camera;
         }
@@ -153,6 +158,7 @@ namespace Prirerix.Parts
                 scene.remove(pillar);
             }
             scene.remove(plane);
+            PostProcessSystem.Remove(dofFilter);
         }
     }
 }

@@ -40,7 +40,7 @@ namespace Prirerix.PostProcess
         /// <summary>
         /// The flash's progress, 0 to 1
         /// </summary>
-        public float Position { get; set; }
+        public float Position { get; set; } = 1;
 
         public FlashFilter(Device device, AssetLoader assetLoader)
         {

@@ -78,6 +78,8 @@ namespace Prirerix.PostProcess {
 
         public void Apply(Scene scene) {
             SetBlurParameters(1.0f / 1280.0f, 0.0f);
+            blurStructConstantBuffer.UpdateValue(blurStruct);
+            context.ComputeShader.SetConstantBuffer(1, blurStructConstantBuffer.Buffer);
 
             context.ComputeShader.Set(blurCS);
 
