@@ -7,7 +7,6 @@ using System.Linq;
 using System.Text;
 using Prirerix.Engine;
 using Prirerix.Loader;
-using Prirerix.Loader.Handler;
 using Prirerix.Loader.Resource;
 using SharpDX.D3DCompiler;
 using SharpDX.Direct3D11;
@@ -41,7 +40,7 @@ namespace Prirerix.Tests
         }
 
         [Fact]
-        public void LoadsEachRegisteredExtensionIntoItsResourceUnderItsName()
+        public void LoadsEachExtensionDemoRegistersIntoItsResourceUnderItsName()
         {
             var folder = Shared.TempFolder();
             var data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
@@ -65,16 +64,11 @@ namespace Prirerix.Tests
             write("compiled/shader.fxo", new byte[] { 1, 2, 3 });
             write("notes.md", new byte[] { 1 });
 
-            var device = Shared.Device;
             var loader = new AssetLoader(folder);
-            loader.RegisterAssetHandler(new TextureAssetHandler(device), "jpg", "png");
-            loader.RegisterAssetHandler(new ThreeDSAssetHandler(device), "3ds");
-            loader.RegisterAssetHandler(new TextfileAssetHandler(), "fx", "xml", "txt", "hlsl");
-            loader.RegisterAssetHandler(new MidiAssetHandler(), "mid");
-            loader.RegisterAssetHandler(new SoundAssetHandler(), "ogg");
-            loader.RegisterAssetHandler(new Lanmeno3DAssetHandler(device), "lanmeno");
-            loader.RegisterAssetHandler(new ImageTextHandler(), "text");
-            loader.RegisterAssetHandler(new ShaderAssetHandler(), "fxo");
+            foreach (var handler in Shared.Get<Dictionary<string, IAssetHandler>>(Shared.Assets, "handlers"))
+            {
+                loader.RegisterAssetHandler(handler.Value, handler.Key);
+            }
             var progress = new List<float>();
             loader.ProgressChanged += percent => progress.Add(percent);
             loader.Load();

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using libZPlay;
 using Prirerix.Player;
 using Prirerix.Systems;
@@ -18,7 +20,8 @@ namespace Prirerix.Tests
             player.GetStatus(ref status);
             Assert.True(status.fPlay);
             player.GetPlayerVolume(ref left, ref right);
-            Assert.Equal(new[] { 100, 100 }, new[] { left, right });
+            Assert.Equal(new[] { 70, 70 }, new[] { left, right });
+            Assert.Equal(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data", "music", "javuridemo_26.ogg"), Shared.Get<string>(player, "fileName"));
 
             try
             {
@@ -32,7 +35,7 @@ namespace Prirerix.Tests
             }
             finally
             {
-                ConsoleSystem.Execute("s_volume 100");
+                ConsoleSystem.Execute("s_volume 70");
                 ConsoleSystem.Execute("s_sounds 1");
             }
         }

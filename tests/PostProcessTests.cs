@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Prirerix.Engine;
 using Prirerix.PostProcess;
+using SharpDX;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
 using Xunit;
@@ -52,6 +54,19 @@ namespace Prirerix.Tests
                 PostProcessSystem.Remove(early);
             }
             Assert.Same(input, PostProcessSystem.Apply(input, depth, new Scene()));
+        }
+
+        [Fact]
+        public void BlurUploadsGaussianWeightsThatAddUpToOne()
+        {
+            var blur = new GaussianBlurFilter(Shared.Device, Shared.Assets);
+            blur.input = View(Format.R8G8B8A8_UNorm);
+            blur.Apply(new Scene());
+
+            var uploaded = Shared.Get<DataStream>(Shared.Get<object>(blur, "blurStructConstantBuffer"), "_dataStream");
+            var weights = uploaded.ReadRange<Vector4>(15).Select(weight => weight.X).ToArray();
+            Assert.Equal(1, weights.Sum(), 4);
+            Assert.True(weights[0] > weights[1] && weights[1] == weights[2] && weights[2] > weights[3]);
         }
 
         [Theory]

@@ -1,24 +1,21 @@
 using System;
-using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using Prirerix.Engine;
+using System.Windows.Forms;
 using Prirerix.Loader;
-using Prirerix.Player;
-using Prirerix.PostProcess;
-using Prirerix.Render;
 using Prirerix.Systems;
 using Prirerix.Systems.Convert;
 using SharpDX.Direct3D11;
-using SharpDX.DXGI;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Prirerix.Tests
 {
     /// <summary>
-    /// The program's start, once a test run: Program's converters and config.cfg, then one Demo
-    /// with its engine and parts built and its music started, as Demo.Run does before its first frame.
+    /// The program's start, once a test run: Program's converters and config.cfg, with an s_volume other than the
+    /// player's own 100, then one Demo played through its own Run four times faster than its clock; a timer in
+    /// Run's loop hands each pass's demo time, read from the window's title, to PartsTests.Played, and quits after 172 s.
     /// </summary>
     static class Shared
     {
@@ -35,11 +32,25 @@ namespace Prirerix.Tests
                     {
                         ConsoleSystem.Execute(line);
                     }
+                    ConsoleSystem.Execute("s_volume 70");
                     demo = new Demo();
-                    Call(demo, "InitializeEngine");
-                    var parts = ((IEnumerable<object>)Call(demo, "InitializeParts")).GetEnumerator();
-                    while (parts.MoveNext()) { }
-                    Call(demo, "StartDemo");
+                    var frequency = typeof(Demo).GetField("frequency", BindingFlags.Instance | BindingFlags.NonPublic);
+                    frequency.SetValue(demo, (long)frequency.GetValue(demo) / 4);
+                    var watch = Stopwatch.StartNew();
+                    var timer = new Timer { Interval = 1 };
+                    timer.Tick += (sender, e) =>
+                    {
+                        var title = Get<Form>(demo, "window").Text;
+                        double time;
+                        if (double.TryParse(title.Substring(title.LastIndexOf(' ') + 1), out time)) PartsTests.Played.Note(demo, time);
+                        if (time > 172.5 || watch.Elapsed.TotalMinutes > 3)
+                        {
+                            timer.Stop();
+                            Call(demo, "Quit");
+                        }
+                    };
+                    timer.Start();
+                    demo.Run();
                 }
                 return demo;
             }
@@ -65,24 +76,6 @@ namespace Prirerix.Tests
         public static object Call(object obj, string method, params object[] args)
         {
             return obj.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(obj, args);
-        }
-
-        /// <summary>
-        /// One frame of Demo.Run at the given runtime
-        /// </summary>
-        public static ShaderResourceView Frame(double time, float frameTime)
-        {
-            var scene = Get<Scene>(Demo, "mainScene");
-            var renderer = Get<DeferredRender>(Demo, "renderer");
-            Get<MidiPlayer>(Demo, "midiPlayer").Update(time);
-            Get<TimelineSystem>(Demo, "timelineSystem").Update(time);
-            scene.CalculateWorldMatrices();
-            Get<ParticleSystem>(Demo, "particleSystem").Update(scene, frameTime, time);
-            renderer.Render(scene);
-            var last = PostProcessSystem.Apply(renderer.output, renderer.DepthView, scene);
-            Device.ImmediateContext.CopyResource(last.Resource, Get<Texture2D>(Demo, "backBuffer"));
-            Get<SwapChain>(Demo, "swapChain").Present(0, PresentFlags.None);
-            return last;
         }
 
         public static string TempFolder()

@@ -62,9 +62,9 @@ namespace Prirerix.Tests
         }
 
         [Fact]
-        public void LoadingEveryAssetFillsTheFirstHalfOfTheProgressBar()
+        public void LoadingEveryAssetFillsTheFirstHalfOfTheProgressBarAndTheFivePartStepsTheRest()
         {
-            Assert.Equal(0.5f, Shared.Get<ProgressBar>(Shared.Demo, "progressBar").percentage, 3);
+            Assert.Equal(1f, Shared.Get<ProgressBar>(Shared.Demo, "progressBar").percentage, 3);
         }
 
         [Fact]
