@@ -50,10 +50,10 @@ namespace Prirerix.Tests
                 return ((List<KeyValuePair<int, Filter>>)filters).Select(pair => pair.Value).ToArray();
             }
 
-            static void Part(int part, string camera)
+            static void Part(SceneObject camera)
             {
                 started.Add(instances.Select(instance => instance.started).ToArray());
-                partCameraCurrent.Add(scene.currentCamera == (part < 3 ? Get<SceneObject>(parts[part], camera) : Get<CameraObject>(sphere, camera).camera));
+                partCameraCurrent.Add(scene.currentCamera == camera);
             }
 
             static Vector3 Eye(int part) { return Matrix.Invert(Get<SceneObject>(parts[part], "camera").local).TranslationVector; }
@@ -68,10 +68,9 @@ namespace Prirerix.Tests
                     sphere = (SphereTimeline)parts[3];
                     samples = Samples(demo);
                 }
-                var left = Get<SceneObject>(parts[0], "left").getComponent<Emitter>();
-                var center = Get<SceneObject>(parts[0], "center").getComponent<Emitter>();
                 if (time < 41)
                 {
+                    var center = Get<SceneObject>(parts[0], "center").getComponent<Emitter>();
                     if (velocities != null) mostReversed = Math.Max(mostReversed, center.particles.Where((p, i) => p.velocity == -velocities[i]).Count());
                     velocities = center.particles.Select(p => p.velocity).ToArray();
                 }
@@ -86,7 +85,7 @@ namespace Prirerix.Tests
                     settled |= shaken && still;
                     shaken |= !still;
                 }
-                if (time < 1) leftAliveBefore = left.particles.Count(p => p.energy > 0);
+                if (time < 1) leftAliveBefore = Get<SceneObject>(parts[0], "left").getComponent<Emitter>().particles.Count(p => p.energy > 0);
                 foreach (var sample in samples.Where(sample => sample.Key <= time).ToList())
                 {
                     sample.Value();
@@ -103,7 +102,7 @@ namespace Prirerix.Tests
                 {
                     [10] = () =>
                     {
-                        Part(0, "camera");
+                        Part(Get<SceneObject>(parts[0], "camera"));
                         slimeCamera[0] = Get<SceneObject>(parts[0], "camera").local;
                         var left = Get<SceneObject>(parts[0], "left").getComponent<Emitter>();
                         leftAliveAfter = left.particles.Count(p => p.energy > 0);
@@ -115,14 +114,14 @@ namespace Prirerix.Tests
                         particlesWritten = alive >= 0 && stream.Read<Vector3>() == center.particles[alive].position && stream.Read<Color4>() == center.particles[alive].color;
                     },
                     [20] = () => slimeCamera[1] = Get<SceneObject>(parts[0], "camera").local,
-                    [50] = () => { Part(1, "camera"); ballCamera[0] = Eye(1); },
+                    [50] = () => { Part(Get<SceneObject>(parts[1], "camera")); ballCamera[0] = Eye(1); },
                     [68] = () => ballCamera[1] = Eye(1),
-                    [85] = () => { Part(2, "camera"); boxFlyCamera[0] = Eye(2); boxFlyWhole = boxFlyInScene(); },
+                    [85] = () => { Part(Get<SceneObject>(parts[2], "camera")); boxFlyCamera[0] = Eye(2); boxFlyWhole = boxFlyInScene(); },
                     [105] = () => boxFlyCamera[1] = Eye(2),
                     [116] = () => { boxFlyLeft = !InScene(Get<SceneObject>(boxFly, "plane")) && !Chain().Any(filter => filter is DOFFilter); flashAtRest = Get<FlashFilter>(sphere, "flashFilter").Position; },
                     [120] = () =>
                     {
-                        Part(3, "cameraObject");
+                        Part(Get<CameraObject>(sphere, "cameraObject").camera);
                         var alive = Get<SceneObject>(sphere, "slime").getComponent<Emitter>().particles.Where(p => p.energy > 0).ToArray();
                         sphereSlimeAlive = alive.Length;
                         sphereSlimeMoving = alive.All(p => p.velocity != Vector3.Zero);
