@@ -116,6 +116,7 @@ namespace Prirerix {
             this.backBuffer = Texture2D.FromSwapChain<Texture2D>(this.swapChain, 0);
             var factory = this.swapChain.GetParent<Factory>();
             factory.MakeWindowAssociation(this.window.Handle, WindowAssociationFlags.IgnoreAll);
+            factory.Dispose();
 
             // asset loader intialization
             this.assetLoader = new AssetLoader();
@@ -347,6 +348,11 @@ namespace Prirerix {
             this.assetLoader.Dispose();
             this.window.Dispose();
             this.renderer.Dispose();
+            this.backBuffer.Dispose();
+            this.swapChain.Dispose();
+            this.device.Dispose();
+            this.keyboard.Dispose();
+            this.directInput.Dispose();
         }
 
 		#region "Fields"

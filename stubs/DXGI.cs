@@ -9,12 +9,12 @@ namespace SharpDX.DXGI
     {
         Unknown = 0,
         R32G32B32A32_Float = 2,
+        R32G32B32A32_SInt = 4,
         R32G32B32_Float = 6,
         R16G16B16A16_Float = 10,
         R32G32_Float = 16,
         R8G8B8A8_Typeless = 27,
         R8G8B8A8_UNorm = 28,
-        R8G8B8A8_SInt = 32,
         R16G16_Typeless = 33,
         R16G16_Float = 34,
         R32_Typeless = 39,

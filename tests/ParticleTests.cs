@@ -47,6 +47,11 @@ namespace Prirerix.Tests
             Assert.All(alive, p => Assert.Equal(new Vector3(100, 0, 10.5f), p.position));
             Assert.All(alive, p => Assert.Equal(1, p.color.Alpha));
 
+            emitter.constantForce = new Vector3(0, 4, 0);
+            system.Update(scene, 0.125f, 10.125);
+            system.Update(scene, 0.125f, 10.25);
+            Assert.All(alive, p => Assert.Equal(new Vector3(0, 1, 1), p.velocity));
+
             system.Update(scene, 2, 12);
             Assert.All(emitter.particles, p => Assert.Equal(0, p.color.Alpha));
         }

@@ -39,6 +39,7 @@ namespace Prirerix.Tests
             public static float closestRange = float.MaxValue, flashAtRest, leastFlash = 1;
             public static bool particlesWritten, sphereSlimeMoving, boxFlyWhole, boxFlyLeft, shaken, settled;
             public static ShaderResourceView[] chainGiven, chainExpected;
+            public static HashSet<int> explodeOctants = new HashSet<int>();
 
             static T Get<T>(object part, string field) { return Shared.Get<T>(part, field); }
 
@@ -71,11 +72,13 @@ namespace Prirerix.Tests
                 if (time < 41)
                 {
                     var center = Get<SceneObject>(parts[0], "center").getComponent<Emitter>();
-                    if (velocities != null) mostReversed = Math.Max(mostReversed, center.particles.Where((p, i) => p.velocity == -velocities[i]).Count());
+                    if (velocities != null) mostReversed = Math.Max(mostReversed, center.particles.Where((p, i) => Vector3.Dot(p.velocity, velocities[i]) < -0.99f * p.velocity.Length() * velocities[i].Length()).Count());
                     velocities = center.particles.Select(p => p.velocity).ToArray();
                 }
                 var points = Get<List<Vector3>>(sphere, "spherePoints");
-                mostBoxesHome = Math.Max(mostBoxesHome, Get<Dictionary<int, SphereObject>>(sphere, "sphereObjects").Values.Count(so => !so.temp && so.currentPoint == points[so.id]));
+                var sphereObjects = Get<Dictionary<int, SphereObject>>(sphere, "sphereObjects").Values;
+                mostBoxesHome = Math.Max(mostBoxesHome, sphereObjects.Count(so => !so.temp && so.currentPoint == points[so.id]));
+                explodeOctants.UnionWith(sphereObjects.Where(so => so.goalPoint.Length() > 7900).Select(so => (so.goalPoint.X > 0 ? 1 : 0) + (so.goalPoint.Y > 0 ? 2 : 0) + (so.goalPoint.Z > 0 ? 4 : 0)));
                 mostLetters = Math.Max(mostLetters, Get<List<int>>(sphere, "letterObjects").Count);
                 closestRange = Math.Min(closestRange, Get<CameraObject>(sphere, "cameraObject").range);
                 leastFlash = Math.Min(leastFlash, Get<FlashFilter>(sphere, "flashFilter").Position);
@@ -189,6 +192,7 @@ namespace Prirerix.Tests
             Assert.Equal(1500, Played.closestRange);
             Assert.True(Played.mostLetters > 0);
             Assert.Empty(Shared.Get<List<int>>(Played.parts[3], "letterObjects"));
+            Assert.Equal(8, Played.explodeOctants.Count);
         }
 
         [Fact]

@@ -36,6 +36,7 @@ namespace Prirerix.Engine
             vertexStream.Position = 0;
 
             var vertexBuffer = new SharpDX.Direct3D11.Buffer(device, vertexStream, (int)vertexStream.Length, ResourceUsage.Immutable, BindFlags.VertexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+            vertexStream.Dispose();
 
             int[] indices = { 0, 1, 2, 2, 1, 3 };
 
@@ -43,6 +44,7 @@ namespace Prirerix.Engine
             indicesStream.WriteRange(indices.ToArray());
             indicesStream.Position = 0;
             SharpDX.Direct3D11.Buffer indicesBuffer = new SharpDX.Direct3D11.Buffer(device, indicesStream, (int)indicesStream.Length, ResourceUsage.Immutable, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+            indicesStream.Dispose();
 
             this.ov = new Overlay(name, vCount, vertexBuffer, iCount, indicesBuffer);
             if (useRenderAsTarget)

@@ -48,7 +48,7 @@ namespace Prirerix.Engine {
                     // float3: normal
                     new InputElement("NORMAL", 0, SharpDX.DXGI.Format.R32G32B32_Float, InputElement.AppendAligned, 0),
                     // indices
-                    new InputElement("BLENDINDICES", 0, SharpDX.DXGI.Format.R8G8B8A8_SInt, InputElement.AppendAligned, 0),
+                    new InputElement("BLENDINDICES", 0, SharpDX.DXGI.Format.R32G32B32A32_SInt, InputElement.AppendAligned, 0),
                     // float4: weight
                     new InputElement("BLENDWEIGHT", 0, SharpDX.DXGI.Format.R32G32B32A32_Float, InputElement.AppendAligned, 0),
                 };

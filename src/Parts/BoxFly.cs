@@ -158,6 +158,8 @@ namespace Prirerix.Parts
                 scene.remove(pillar);
             }
             scene.remove(plane);
+            scene.remove(light);
+            scene.remove(camera);
             PostProcessSystem.Remove(dofFilter);
         }
     }

@@ -231,8 +231,8 @@ namespace Prirerix.Parts {
 		public override void Update(float pos, double realTime) {
 			Vector3 cameraPos = Vector3.TransformCoordinate(
 				new Vector3(1200f, 0f, 0f),
-				Matrix.RotationZ(((float)Environment.TickCount / 8000f)) *
-                Matrix.RotationX(((float)Environment.TickCount / 5200f)));
+				Matrix.RotationZ((float)realTime / 8f) *
+                Matrix.RotationX((float)realTime / 5.2f));
 
             var pos2 = new Vector3(0f, 0f, 0f);
 

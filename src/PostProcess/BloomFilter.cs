@@ -30,7 +30,7 @@ namespace Prirerix.PostProcess
 
         private GaussianBlurFilter blurFilter;
 
-        public float BlurAmount { get { return blurAmount; } set { blurAmount = value; } }
+        public float BlurAmount { get { return blurAmount; } set { blurAmount = value; blurFilter.BlurAmount = value; } }
 
         private float bloomThreshold = 0.2f;
         public float BloomThreshold { get { return bloomThreshold; } set { bloomThreshold = value; paramChanged = true; } }

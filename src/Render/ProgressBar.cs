@@ -48,7 +48,8 @@ namespace Prirerix.Render
             this.layout = new InputLayout(device, vertexShader, Overlay.Elements);
 
             this.quad = new Quad(device, "progressbar", 140, 340, 1000, 40);
-            this.backBufferView = new RenderTargetView(device, Texture2D.FromSwapChain<Texture2D>(swapChain, 0));
+            using (var backBuffer = Texture2D.FromSwapChain<Texture2D>(swapChain, 0))
+                this.backBufferView = new RenderTargetView(device, backBuffer);
             this.transformConstantBuffer = new ConstantBufferMarshal<Matrix>(device);
         }
 

@@ -67,7 +67,7 @@ namespace Prirerix.Systems
                         //Random resets in case we still got some free particles
                         while (numFreeParticles-- > 0)
                         {
-                            resetParticle(emitter, sceneObj.world, emitter.particles[rnd.Next(0, (int)emitter.particleCount - 1)]);
+                            resetParticle(emitter, sceneObj.world, emitter.particles[rnd.Next(0, (int)emitter.particleCount)]);
                         }
                     }
                 }
@@ -84,6 +84,7 @@ namespace Prirerix.Systems
                         var vel = particle.velocity;
                         vel -= vel * emitter.friction * frameDeltaTime;
                         vel += emitter.constantForce * frameDeltaTime;
+                        particle.velocity = vel;
                         particle.position += vel * frameDeltaTime;
                     }
                 }

@@ -343,6 +343,7 @@ namespace Prirerix.Parts.Sphere
 			scene.remove( cameraObject.camera );
 			scene.remove( spikeObject.SceneObject );
 			scene.remove( light );
+			midi.NoteStart -= midi_NoteStart;
 
 			PostProcessSystem.Remove(flashFilter);
 			PostProcessSystem.Remove(bloomFilter);
@@ -468,7 +469,7 @@ namespace Prirerix.Parts.Sphere
 		{
 			foreach( var lo in letterObjects )
 			{
-				Vector3 rotPoint = new Vector3( rnd.Next(), rnd.Next(), rnd.Next() );
+				Vector3 rotPoint = new Vector3( (float)rnd.NextDouble() - 0.5f, (float)rnd.NextDouble() - 0.5f, (float)rnd.NextDouble() - 0.5f );
 				rotPoint.Normalize();
 				SphereObject so = pool.get(lo);
 				so.goalPoint = rotPoint * 8000;
