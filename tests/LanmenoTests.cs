@@ -23,21 +23,30 @@ namespace Prirerix.Tests
         /// <summary>
         /// A node with a one-triangle static mesh, followed by its marker (how many levels to go back up)
         /// </summary>
-        static byte[] Node(ushort id, string name, byte marker, uint vertexCount = 3)
+        static byte[] Node(ushort id, string name, byte marker, uint vertexCount = 3, byte[] chunk = null)
         {
             var mesh = BitConverter.GetBytes(vertexCount).Concat(Floats(new float[9 * 3]))
                 .Concat(BitConverter.GetBytes(1)).Concat(new byte[12]).Concat(BitConverter.GetBytes(0)).Concat(Floats(new float[6])).ToArray();
             var body = BitConverter.GetBytes(id).Concat(BitConverter.GetBytes((ushort)name.Length)).Concat(Encoding.ASCII.GetBytes(name))
-                .Concat(Floats(0, 0, 5, 0, 0, 0, 1, 1, 1, 1)).Concat(Chunk(0x0101, mesh)).ToArray();
+                .Concat(Floats(0, 0, 5, 0, 0, 0, 1, 1, 1, 1)).Concat(chunk ?? new byte[0]).Concat(Chunk(0x0101, mesh)).ToArray();
             return Chunk(0x0100, body).Concat(new[] { marker }).ToArray();
         }
 
         static Lanmeno3DFile File(string magic, params byte[][] nodes)
         {
-            var hierarchy = Chunk(0x0400, nodes.SelectMany(n => n).ToArray());
+            return Load(magic, Chunk(0x0400, nodes.SelectMany(n => n).ToArray()));
+        }
+
+        /// <summary>
+        /// Loads a file of these chunks, and checks that the loader closed it again
+        /// </summary>
+        static Lanmeno3DFile Load(string magic, byte[] chunks)
+        {
             var file = Path.Combine(Shared.TempFolder(), "model.lanmeno");
-            System.IO.File.WriteAllBytes(file, Encoding.ASCII.GetBytes(magic).Concat(BitConverter.GetBytes(hierarchy.Length)).Concat(hierarchy).ToArray());
-            return new Lanmeno3DFile(file, Shared.Device);
+            System.IO.File.WriteAllBytes(file, Encoding.ASCII.GetBytes(magic).Concat(BitConverter.GetBytes(chunks.Length)).Concat(chunks).ToArray());
+            var model = new Lanmeno3DFile(file, Shared.Device);
+            System.IO.File.Open(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
+            return model;
         }
 
         /// <summary>
@@ -70,6 +79,14 @@ namespace Prirerix.Tests
             var child = Model().importNodeToObject("Child", holder, material);
             Assert.Equal(new[] { "Child" }, holder.getChildren().Select(o => o.name));
             Assert.Same(holder.getChildren()[0], child);
+        }
+
+        [Fact]
+        public void PassesOverWhatLightAndMaterialChunksHoldBeyondWhatItReads()
+        {
+            var materials = Chunk(0x1000, Chunk(0x1100, BitConverter.GetBytes((ushort)4).Concat(Encoding.ASCII.GetBytes("wood")).Concat(Floats(1, 1, 1)).ToArray()));
+            var model = Load("MJ-12.03", materials.Concat(Chunk(0x0400, Node(0, "Lamp", 1, chunk: Chunk(0x0103, Floats(1, 1, 1))))).ToArray());
+            Assert.Equal(3, model.getMesh("Lamp").vertexCount);
         }
 
         [Fact]

@@ -32,14 +32,15 @@ namespace Prirerix.Tests
             return new Midi(file);
         }
 
-        // delta 0x81 0x00 = 128 ticks; program change, pitch bend, controller and sysex are passed over
+        // delta 0x81 0x00 = 128 ticks; program change, pitch bend, controller and sysex are passed over;
+        // the last note ends with a note on of velocity 0 under running status (its 0x94 left out)
         static readonly byte[] Notes = {
             0x81, 0x00, 0x93, 60, 100, 0, 0xC3, 5, 0, 0xE3, 0, 64, 0, 0xB3, 7, 100, 0, 0xF0, 2, 1, 2, 0x40, 0x83, 60, 0,
-            0, 0x94, 62, 90, 0x81, 0x00, 0x84, 62, 0 };
+            0, 0x94, 62, 90, 0x81, 0x00, 62, 0 };
 
         [Theory]
         [InlineData((ushort)128, 1000000u, 1000u)] // ticks a beat and a tempo: ms a tick = tempo / (ticks a beat * 1000)
-        [InlineData((ushort)(0x8000 | (25 << 8) | 40), 0u, 128u)] // frames a second and ticks a frame
+        [InlineData((ushort)(0xE700 | 2), 0u, 2560u)] // -25 frames a second (two's complement) and 2 ticks a frame: 20 ms a tick
         public void ReadsNoteTimesFromTheHeaderAndTempo(ushort division, uint tempo, uint msPer128Ticks)
         {
             var notes = Song(division, tempo, Notes).tracks[1].notes;

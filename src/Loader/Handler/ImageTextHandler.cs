@@ -15,7 +15,7 @@ namespace Prirerix.Loader.Handler {
 		/// <param name="filename">The filename.</param>
 		/// <returns>The extract <see cref="Text"/>.</returns>
 		public object Handle(String filename) {
-            var bitmap = new Bitmap(filename);
+            using var bitmap = new Bitmap(filename);
 
             var text = new Text();
             byte greyThreshold = 120;
@@ -26,8 +26,9 @@ namespace Prirerix.Loader.Handler {
             int startHeight = -1;
             int maxWidth = 0;
 
-            for (int height = 1; height < bitmap.Height; height++) {
-                for (int width = 0; width < bitmap.Width; width++) {
+            // the pass below the bottom row ends a row that reaches it
+            for (int height = 0; height <= bitmap.Height; height++) {
+                for (int width = 0; width < bitmap.Width && height < bitmap.Height; width++) {
                     var color = bitmap.GetPixel(width, height);
                     if (color.R < greyThreshold && color.G < greyThreshold && color.B < greyThreshold) {
                         if (startHeight == -1)

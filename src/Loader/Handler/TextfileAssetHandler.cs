@@ -14,7 +14,7 @@ namespace Prirerix.Loader.Handler
 
         public Object Handle(string filename)
         {
-            TextReader reader = new StreamReader(filename, Encoding.UTF8);
+            using TextReader reader = new StreamReader(filename, Encoding.UTF8);
 
             return reader.ReadToEnd();
         }

@@ -73,7 +73,7 @@ namespace Prirerix.Loader.Resource
             nodeAnimations = new Dictionary<uint, List<NodeAnimation>>();
 
             
-            FileStream fs = new FileStream(filename, FileMode.Open);
+            using FileStream fs = new FileStream(filename, FileMode.Open);
             byte[] magic = new byte[8];
             fs.Read(magic, 0, (int)8);
 
@@ -141,10 +141,12 @@ namespace Prirerix.Loader.Resource
                                 else if (nodeChunkType == (ushort)Chunk.Light)
                                 {
                                     node.isLight = true;
+                                    br.BaseStream.Seek((long)nodeChunkSize, SeekOrigin.Current);
                                 }
                                 else if (nodeChunkType == (ushort)Chunk.Camera)
                                 {
                                     node.isCamera = true;
+                                    br.BaseStream.Seek((long)nodeChunkSize, SeekOrigin.Current);
                                 }
                                 else
                                 {
@@ -225,6 +227,7 @@ namespace Prirerix.Loader.Resource
                         {
                             string materialName = Read<string>(br);
                             materials.Add(materialName);
+                            br.BaseStream.Seek(innerChunkEnd, SeekOrigin.Begin);
                         }
                         else
                         {
@@ -298,6 +301,8 @@ namespace Prirerix.Loader.Resource
                 ResourceUsage.Default, BindFlags.VertexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
             Buffer indexBuffer = new Buffer(dev, indices, (int)indices.Length,
                 ResourceUsage.Default, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+            ds.Dispose();
+            indices.Dispose();
 
             return new SkinnedMesh(name, (int)vertexCount, vertexBuffer, (int)indexCount * 3, indexBuffer, jointMap, invBindPose, vertices);
         }       
@@ -348,6 +353,8 @@ namespace Prirerix.Loader.Resource
                 ResourceUsage.Default, BindFlags.VertexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
             Buffer indexBuffer = new Buffer(dev, indices, (int)indices.Length,
                 ResourceUsage.Default, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
+            ds.Dispose();
+            indices.Dispose();
 
             return new StaticMesh(name, (int)vertexCount, vertexBuffer, (int)indexCount * 3, indexBuffer, vertices);
         }

@@ -34,7 +34,7 @@ namespace Prirerix.Loader.Resource {
         private ushort ticksPerBeat;
 
         public Midi(string filename) {
-            BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open));
+            using BinaryReader br = new BinaryReader(new FileStream(filename, FileMode.Open));
 
             MidiHeader header = GetHeaderInfo(br);
 
@@ -42,9 +42,9 @@ namespace Prirerix.Loader.Resource {
             timeFactor = 1;
 
             if ((header.timeDivison & (1 << 15)) != 0) {
-                byte framesPerSecond = (byte)((header.timeDivison & 0x7F00) >> 8);
+                byte framesPerSecond = (byte)-(sbyte)(header.timeDivison >> 8);
                 byte ticksPerFrame = (byte)((header.timeDivison & 0x00FF));
-                timeFactor = (framesPerSecond * ticksPerFrame) / 1000;
+                timeFactor = 1000f / (framesPerSecond * ticksPerFrame);
             }
             else {
                 ticksPerBeat = (ushort)(header.timeDivison & ~(1 << 15));
@@ -75,6 +75,7 @@ namespace Prirerix.Loader.Resource {
             string chunkID = Read<string>(br, 4);
             uint chunkSize = Read<uint>(br);
             uint nameOffset = 0;
+            byte runningStatus = 0;
 
             //read song from position to position + chunkSize
             long startPos = br.BaseStream.Position;
@@ -99,6 +100,14 @@ namespace Prirerix.Loader.Resource {
                 uint deltaTime = readVariableLengthValue(br);
                 byte eventType = Read<byte>(br);
                 nameOffset += (uint)(deltaTime * timeFactor);
+                if (eventType < 0x80) {
+                    // running status: the last MIDI event's status byte is left out, this is its first data byte
+                    eventType = runningStatus;
+                    br.BaseStream.Seek(-1, SeekOrigin.Current);
+                }
+                else if (eventType < 0xF0) {
+                    runningStatus = eventType;
+                }
 
                 if (eventType == 0xFF) {
                     // FF: Meta event
@@ -128,6 +137,11 @@ namespace Prirerix.Loader.Resource {
                     // Midi event
                     byte eventID = (byte)((eventType & 0xF0) >> 4);
                     byte channel = (byte)(eventType & 0x0F);
+                    if (eventID == 0x9) {
+                        // a note on with velocity 0 is a note off
+                        if (br.ReadBytes(2)[1] == 0) eventID = 0x8;
+                        br.BaseStream.Seek(-2, SeekOrigin.Current);
+                    }
 
                     if (eventID == 0xC || eventID == 0xD) {
                         //Program change or Channel Pressure are 1 byte
