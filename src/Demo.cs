@@ -225,8 +225,8 @@ namespace Prirerix {
             yield return null;
 
             Console.WriteLine("Part 4");
-            Parts.Sphere.Sphere sphereFly = new Parts.Sphere.Sphere(this.mainScene, 58d);
-            this.timelineSystem.mainTimeline.Add(114d, sphereFly);
+            Parts.Sphere.Sphere sphere = new Parts.Sphere.Sphere(this.mainScene, 58d);
+            this.timelineSystem.mainTimeline.Add(114d, sphere);
             yield return null;
 		}
 
@@ -257,7 +257,7 @@ namespace Prirerix {
             bool initialized = false;
 
             /* Prepare parts */
-            IEnumerator<object> partsInitalization = this.InitializeParts().GetEnumerator();
+            IEnumerator<object> partsInitialization = this.InitializeParts().GetEnumerator();
 
             /* Initialize timings */
             var startTime = 0L;
@@ -282,7 +282,7 @@ namespace Prirerix {
                     }
 
                     /* Initializing parts */
-                    if (!initialized && partsInitalization.MoveNext()) {
+                    if (!initialized && partsInitialization.MoveNext()) {
                         this.progressBar.percentage += 0.1f;
                         this.progressBar.Render();
                         return;

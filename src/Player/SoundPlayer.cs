@@ -17,7 +17,7 @@ namespace Prirerix.Player
                 if (sounds != value)
                 {
                     sounds = value;
-                    ChangePlayerSate(value);
+                    ChangePlayerState(value);
                 }
             }
         }
@@ -52,7 +52,7 @@ namespace Prirerix.Player
             soundPlayer.SetMasterVolume(value, value);
         }
 
-        public static void ChangePlayerSate(int value)
+        public static void ChangePlayerState(int value)
         {
             if (value == 0)
             {

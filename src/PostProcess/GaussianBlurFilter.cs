@@ -94,14 +94,14 @@ namespace Prirerix.PostProcess {
         }
 
         private void SetBlurParameters(float dx, float dy) {
-            int GUSSIAN_SAMPLE_COUNT = 15;
+            int GAUSSIAN_SAMPLE_COUNT = 15;
             blurStruct.sampleWeights[0].X = ComputeGaussian(0);
             blurStruct.sampleOffsetsX[0].X = 0.0f;
             blurStruct.sampleOffsetsY[0].X = 0.0f;
 
             float totalWeight = blurStruct.sampleWeights[0].X;
 
-            for (int i = 0; i < GUSSIAN_SAMPLE_COUNT / 2; i++) {
+            for (int i = 0; i < GAUSSIAN_SAMPLE_COUNT / 2; i++) {
                 float weight = ComputeGaussian(i + 1);
                 blurStruct.sampleWeights[(i * 2) + 1].X = weight;
                 blurStruct.sampleWeights[(i * 2) + 2].X = weight;

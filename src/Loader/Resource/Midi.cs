@@ -13,7 +13,7 @@ namespace Prirerix.Loader.Resource {
             public uint chunkSize;
             public ushort format;
             public ushort numberOfTracks;
-            public ushort timeDivison;
+            public ushort timeDivision;
         }
 
 
@@ -41,13 +41,13 @@ namespace Prirerix.Loader.Resource {
             ticksPerBeat = 120;
             timeFactor = 1;
 
-            if ((header.timeDivison & (1 << 15)) != 0) {
-                byte framesPerSecond = (byte)-(sbyte)(header.timeDivison >> 8);
-                byte ticksPerFrame = (byte)((header.timeDivison & 0x00FF));
+            if ((header.timeDivision & (1 << 15)) != 0) {
+                byte framesPerSecond = (byte)-(sbyte)(header.timeDivision >> 8);
+                byte ticksPerFrame = (byte)((header.timeDivision & 0x00FF));
                 timeFactor = 1000f / (framesPerSecond * ticksPerFrame);
             }
             else {
-                ticksPerBeat = (ushort)(header.timeDivison & ~(1 << 15));
+                ticksPerBeat = (ushort)(header.timeDivision & ~(1 << 15));
             }
 
             tracks = new Track[header.numberOfTracks];
@@ -62,7 +62,7 @@ namespace Prirerix.Loader.Resource {
                 chunkSize = Read<uint>(br),
                 format = Read<ushort>(br),
                 numberOfTracks = Read<ushort>(br),
-                timeDivison = Read<ushort>(br)
+                timeDivision = Read<ushort>(br)
             };
         }
 
@@ -74,7 +74,7 @@ namespace Prirerix.Loader.Resource {
 
             string chunkID = Read<string>(br, 4);
             uint chunkSize = Read<uint>(br);
-            uint nameOffset = 0;
+            uint currentTime = 0;
             byte runningStatus = 0;
 
             //read song from position to position + chunkSize
@@ -99,7 +99,7 @@ namespace Prirerix.Loader.Resource {
                 // read next event
                 uint deltaTime = readVariableLengthValue(br);
                 byte eventType = Read<byte>(br);
-                nameOffset += (uint)(deltaTime * timeFactor);
+                currentTime += (uint)(deltaTime * timeFactor);
                 if (eventType < 0x80) {
                     // running status: the last MIDI event's status byte is left out, this is its first data byte
                     eventType = runningStatus;
@@ -156,21 +156,21 @@ namespace Prirerix.Loader.Resource {
                         //Note On: Notekey, velocity
                         byte noteKey = Read<byte>(br);
                         Read<byte>(br);
-                        //nameOffset = time
+                        //currentTime = time
                         //noteKey = key
                         //channel = channel
-                        activeNoteStarts[channel, noteKey] = nameOffset;
+                        activeNoteStarts[channel, noteKey] = currentTime;
                     }
                     else if (eventID == 0x8) {
                         //Note off: Notekey, velocity
-                        //nameOffset = time
+                        //currentTime = time
                         //noteKey = key
                         //channel = channel
                         byte noteKey = Read<byte>(br);
                         Read<byte>(br);
                         Note note = new Note();
                         note.start = activeNoteStarts[channel, noteKey];
-                        note.end = nameOffset;
+                        note.end = currentTime;
                         note.channel = channel;
                         note.key = noteKey;
                         track.notes.Add(note);

@@ -151,7 +151,7 @@ namespace Prirerix.Parts.Sphere
 
 		private SphereObjectPool pool;
 		private double lastRealTime;
-		private double spruitStart;
+		private double spurtStart;
 
         [ConsoleVariable("e_assetLoader")]
         public AssetLoader assetLoader { get; set; }
@@ -181,8 +181,8 @@ namespace Prirerix.Parts.Sphere
 			Lanmeno3DFile boxes = assetLoader.GetAsset<Lanmeno3DFile>( "models/BoxesLow" );
 			Lanmeno3DFile spike = assetLoader.GetAsset<Lanmeno3DFile>( "models/lonkeropallo" );
 
-			Texture2D textTexture2D = assetLoader.GetAsset<Texture2D>("img/green");
-			ShaderResourceView greenTextureView = new ShaderResourceView( device, textTexture2D );
+			Texture2D greenTexture2D = assetLoader.GetAsset<Texture2D>("img/green");
+			ShaderResourceView greenTextureView = new ShaderResourceView( device, greenTexture2D );
 
 			Texture2D boxesTexture2D = assetLoader.GetAsset<Texture2D>("img/green");
 			ShaderResourceView boxesTextureView = new ShaderResourceView( device, boxesTexture2D );
@@ -329,7 +329,7 @@ namespace Prirerix.Parts.Sphere
 
 			if( note.channel == 14 )
 			{
-				spruitStart = fullTime;
+				spurtStart = fullTime;
 			}
 		}
 
@@ -478,17 +478,17 @@ namespace Prirerix.Parts.Sphere
 			letterObjects.Clear();
 		}
 
-		private void handleTrigger( string p, float pos, double realTime )
+		private void handleTrigger( string name, float pos, double realTime )
 		{
-			if( p == "close1" )
+			if( name == "close1" )
 			{
 				cameraObject.goalRange = 1500;
 			}
-			else if( p == "far" )
+			else if( name == "far" )
 			{
 				cameraObject.goalRange = 4500;
 			}
-			else if( p == "kirjaimet" )
+			else if( name == "kirjaimet" )
 			{
 				scene.remove( slime );
 				scene.add( light );
@@ -497,15 +497,15 @@ namespace Prirerix.Parts.Sphere
 
 				PostProcessSystem.AddFilter(20, sobelFilter);
 			}
-			else if( p == "explode" )
+			else if( name == "explode" )
 			{
 				explode();
 			}
-			else if( p == "flash" )
+			else if( name == "flash" )
 			{
 				flashStart = realTime;
 			}
-			else if( p == "synkka" )
+			else if( name == "synkka" )
 			{
 				midi.NoteStart += new MidiPlayer.NoteHandler( midi_NoteStart );
 			}
@@ -634,7 +634,7 @@ namespace Prirerix.Parts.Sphere
 
 			Emitter emitter = slime.getComponent<Emitter>();
 
-			emitter.maxVelocity = Math.Max( 50, 5000 * (float)(1 - Math.Min(1, (realTime - spruitStart)/0.25)));
+			emitter.maxVelocity = Math.Max( 50, 5000 * (float)(1 - Math.Min(1, (realTime - spurtStart)/0.25)));
 		}
 
 		private List<Vector3> generateSpherePoints( int iterations, int multiplier )

@@ -10,12 +10,12 @@ namespace Prirerix.Parts.Sphere {
             this.spikeSceneObject = spikeSceneObject;
         }
 
-        public void CurrentPoint(Vector3 vector3) {
-            spikeSceneObject.local.TranslationVector = vector3;
+        public void CurrentPoint(Vector3 point) {
+            spikeSceneObject.local.TranslationVector = point;
         }
 
-        public void Scale(float p) {
-            spikeSceneObject.local = Matrix.Scaling(p);
+        public void Scale(float scale) {
+            spikeSceneObject.local = Matrix.Scaling(scale);
         }
 
         public void Rotate(float frameTime) {
