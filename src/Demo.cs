@@ -292,8 +292,8 @@ namespace Prirerix {
                         startTime = lastFrameTime = this.StartDemo();
                     } else {
                         QueryPerformanceCounter(out currentTime);
-                        fullRuntime = (double)(currentTime - startTime) / (double)frequency;
-                        float lastFrameTimeSec = (float)(currentTime - lastFrameTime) / (float)frequency;
+                        fullRuntime = (double)(currentTime - startTime) / frequency;
+                        float lastFrameTimeSec = (float)(currentTime - lastFrameTime) / frequency;
                         lastFrameTime = currentTime;
 
                         /* MIDI-Player & Timeline update */

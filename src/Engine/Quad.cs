@@ -1,7 +1,6 @@
 using SharpDX;
 using SharpDX.Direct3D11;
 using SharpDX.DXGI;
-using System.Linq;
 
 namespace Prirerix.Engine
 {
@@ -41,7 +40,7 @@ namespace Prirerix.Engine
             int[] indices = { 0, 1, 2, 2, 1, 3 };
 
             DataStream indicesStream = new DataStream(iCount * 4, true, true);
-            indicesStream.WriteRange(indices.ToArray());
+            indicesStream.WriteRange(indices);
             indicesStream.Position = 0;
             SharpDX.Direct3D11.Buffer indicesBuffer = new SharpDX.Direct3D11.Buffer(device, indicesStream, (int)indicesStream.Length, ResourceUsage.Immutable, BindFlags.IndexBuffer, CpuAccessFlags.None, ResourceOptionFlags.None, 0);
             indicesStream.Dispose();

@@ -26,9 +26,7 @@ namespace Prirerix.Loader
             var assetName = fileName.Substring(0, dot);
             var shader = assetLoader.GetAsset<string>(assetName);
 
-            var stream = new MemoryStream(Encoding.ASCII.GetBytes(shader), false);
-
-            return stream;
+            return new MemoryStream(Encoding.ASCII.GetBytes(shader), false);
         }
 
         public void Dispose() { }

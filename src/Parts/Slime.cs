@@ -234,9 +234,7 @@ namespace Prirerix.Parts {
 				Matrix.RotationZ((float)realTime / 8f) *
                 Matrix.RotationX((float)realTime / 5.2f));
 
-            var pos2 = new Vector3(0f, 0f, 0f);
-
-            this.camera.local = Matrix.LookAtLH(cameraPos, pos2, Vector3.UnitY);
+            this.camera.local = Matrix.LookAtLH(cameraPos, new Vector3(0f, 0f, 0f), Vector3.UnitY);
         }
 
 		/// <summary>

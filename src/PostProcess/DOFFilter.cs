@@ -152,7 +152,7 @@ namespace Prirerix.PostProcess {
             this.context.ComputeShader.SetConstantBuffer(0, this.constantBuffer.Buffer);
             this.context.ComputeShader.SetShaderResources(0, this.inputRV, this.depth);
             this.context.ComputeShader.SetUnorderedAccessViews(0, this.outputUAV);
-            this.context.Dispatch(80, (int)(720 / 16), 1);
+            this.context.Dispatch(80, 720 / 16, 1);
 
             // cleanup
             this.context.ComputeShader.SetShaderResources(0, new ShaderResourceView[2]);

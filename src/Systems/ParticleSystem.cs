@@ -26,8 +26,7 @@ namespace Prirerix.Systems
                 Emitter emitter = sceneObj.getComponent<Emitter>();
                 if (emitter.emit)
                 {
-                    var numFreeParticles = 0;
-                    numFreeParticles = (int)((float)emitter.minSpawn + (float)(emitter.maxSpawn - emitter.minSpawn) * (float)rnd.NextDouble());
+                    var numFreeParticles = (int)(emitter.minSpawn + (emitter.maxSpawn - emitter.minSpawn) * (float)rnd.NextDouble());
                     if (emitter.lastEmit == 0)
                     {
                         emitter.lastEmit = fullTime - frameDeltaTime;
@@ -114,7 +113,7 @@ namespace Prirerix.Systems
             }
             else
             {
-                particle.velocity = new Vector3(randvec.X, randvec.Y, randvec.Z);
+                particle.velocity = randvec;
             }
             particle.velocity *= emitter.minVelocity + (emitter.maxVelocity - emitter.minVelocity) * ((float)rnd.NextDouble());
 

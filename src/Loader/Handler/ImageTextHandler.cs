@@ -35,8 +35,7 @@ namespace Prirerix.Loader.Handler {
                             startHeight = height;
 
                         currentHeight++;
-                        var vec = new Vector2(width, height - startHeight);
-                        currentRow.Pixels.Add(vec);
+                        currentRow.Pixels.Add(new Vector2(width, height - startHeight));
                         if (width > maxWidth)
                             maxWidth = width;
                     }

@@ -75,7 +75,7 @@ namespace Prirerix.Loader.Resource
             
             using FileStream fs = new FileStream(filename, FileMode.Open);
             byte[] magic = new byte[8];
-            fs.Read(magic, 0, (int)8);
+            fs.Read(magic, 0, 8);
 
             if (Encoding.ASCII.GetString(magic) != "MJ-12.03")
             {
@@ -141,16 +141,16 @@ namespace Prirerix.Loader.Resource
                                 else if (nodeChunkType == (ushort)Chunk.Light)
                                 {
                                     node.isLight = true;
-                                    br.BaseStream.Seek((long)nodeChunkSize, SeekOrigin.Current);
+                                    br.BaseStream.Seek(nodeChunkSize, SeekOrigin.Current);
                                 }
                                 else if (nodeChunkType == (ushort)Chunk.Camera)
                                 {
                                     node.isCamera = true;
-                                    br.BaseStream.Seek((long)nodeChunkSize, SeekOrigin.Current);
+                                    br.BaseStream.Seek(nodeChunkSize, SeekOrigin.Current);
                                 }
                                 else
                                 {
-                                    br.BaseStream.Seek((long)nodeChunkSize, SeekOrigin.Current);
+                                    br.BaseStream.Seek(nodeChunkSize, SeekOrigin.Current);
                                 }
                             }
 
@@ -206,7 +206,7 @@ namespace Prirerix.Loader.Resource
                                 }
                                 else
                                 {
-                                    br.BaseStream.Seek((long)nodeChunkSize, SeekOrigin.Current);
+                                    br.BaseStream.Seek(nodeChunkSize, SeekOrigin.Current);
                                 }
                             }
                         }
@@ -231,7 +231,7 @@ namespace Prirerix.Loader.Resource
                         }
                         else
                         {
-                            br.BaseStream.Seek((long)innerChunkSize, SeekOrigin.Current);
+                            br.BaseStream.Seek(innerChunkSize, SeekOrigin.Current);
                         }
                     }
                 }

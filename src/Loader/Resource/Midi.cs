@@ -79,7 +79,7 @@ namespace Prirerix.Loader.Resource {
 
             //read song from position to position + chunkSize
             long startPos = br.BaseStream.Position;
-            long endPos = (long)(startPos + chunkSize);
+            long endPos = startPos + chunkSize;
             while (br.BaseStream.Position < endPos) {
                 /*
                  * Meta events: FF
@@ -116,7 +116,7 @@ namespace Prirerix.Loader.Resource {
                     if (type == 0x51) {
                         // Tempo change = ms/tick/(ticks/beat) = ms/beat/(ticks/beat)
                         uint microsecondsPerBeat = (uint)Read<byte>(br) << 16 | (uint)Read<byte>(br) << 08 | Read<byte>(br);
-                        timeFactor = (float)microsecondsPerBeat / (float)(ticksPerBeat * 1000);
+                        timeFactor = (float)microsecondsPerBeat / (ticksPerBeat * 1000);
                     }
                     else {
                         //not important for now

@@ -366,10 +366,9 @@ namespace Prirerix.Parts.Sphere
 
 			if( flashStart != -1 )
 			{
-				double fr = (realTime - flashStart);
-				float flashProg = (float)(fr);
+				float flashProg = (float)(realTime - flashStart);
 
-				flashProg = (float)Math.Min( flashProg / 0.2f, 1.0f );
+				flashProg = Math.Min( flashProg / 0.2f, 1.0f );
 				if( flashProg == 1.0f )
 				{
 					flashStart = -1;
@@ -418,7 +417,7 @@ namespace Prirerix.Parts.Sphere
 						{
 							totalHeight = 0;
 						}
-						triggers.Add( new Trigger( "explode", (float)pos + 0.05f ));
+						triggers.Add( new Trigger( "explode", pos + 0.05f ));
 						wait = true;
 
 						return;
@@ -457,7 +456,7 @@ namespace Prirerix.Parts.Sphere
 			else if( textUtil.hasTextLeft() == false && letterObjects.Count > 0 )
 			{
 				wait = true;
-				triggers.Add( new Trigger( "explode", (float)pos + 0.08f ));
+				triggers.Add( new Trigger( "explode", pos + 0.08f ));
 			}
 			else if( wait == true && lettersTrigger.hit == true && currentMovers.Count == 0 && letterObjects.Count == 0 )
 			{
@@ -507,7 +506,7 @@ namespace Prirerix.Parts.Sphere
 			}
 			else if( name == "synkka" )
 			{
-				midi.NoteStart += new MidiPlayer.NoteHandler( midi_NoteStart );
+				midi.NoteStart += midi_NoteStart;
 			}
 		}
 

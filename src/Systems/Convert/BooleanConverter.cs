@@ -8,8 +8,7 @@ namespace Prirerix.Systems.Convert
 		{
 			if (obj is string)
 			{
-				bool b = bool.Parse((string)obj);
-				return b;
+				return bool.Parse((string)obj);
 			}
 
 			return 0;

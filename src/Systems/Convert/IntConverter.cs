@@ -8,8 +8,7 @@ namespace Prirerix.Systems.Convert
 		{
 			if (obj is string)
 			{
-				int i = int.Parse((string)obj);
-				return i;
+				return int.Parse((string)obj);
 			}
 
 			return 0;

@@ -18,7 +18,7 @@ namespace Prirerix.Systems.Convert
         public static void InitializeConverters()
         {
             Type regType = typeof(ITypeConverter);
-            var types = AppDomain.CurrentDomain.GetAssemblies().ToList()
+            var types = AppDomain.CurrentDomain.GetAssemblies()
 			            .SelectMany(t => t.GetTypes())
 			            .Where(cls => regType.IsAssignableFrom(cls));
             foreach (Type t in types)
