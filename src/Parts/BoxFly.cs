@@ -79,7 +79,7 @@ namespace Prirerix.Parts
             
 
             scenePillars = new SceneObject[50];
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < scenePillars.Length; i++)
             {
                 SceneObject pillar = new SceneObject("pillar");
 
@@ -118,7 +118,7 @@ namespace Prirerix.Parts
 
         public override void Start(double realTime)
         {
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < scenePillars.Length; i++)
             {
                 SceneObject pillar = scenePillars[i];
                 scene.add(pillar);
@@ -134,7 +134,7 @@ namespace Prirerix.Parts
         public override void Update(float pos, double realTime)
         {
             Vector3 target = new Vector3(0.0f, 0.0f, -3000.0f * (1.0f - pos));
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < scenePillars.Length; i++)
             {
                 SceneObject pillar = scenePillars[i];
                 if (target.Z > pillar.local.TranslationVector.Z && pos < 0.5f)
@@ -152,7 +152,7 @@ namespace Prirerix.Parts
 
         public override void End(double realTime)
         {
-            for (int i = 0; i < 50; i++)
+            for (int i = 0; i < scenePillars.Length; i++)
             {
                 SceneObject pillar = scenePillars[i];
                 scene.remove(pillar);

@@ -649,7 +649,7 @@ namespace Prirerix.Parts.Sphere
 				new Vector3(1, 0, -1)
 			};
 			float val = (float)(1.0 / (Math.Sqrt(2.0)));
-			for(int i = 0; i < 6; i++)
+			for(int i = 0; i < points.Length; i++)
 			{
 				points[i].X *= val;
 				points[i].Z *= val;
